@@ -1,0 +1,93 @@
+using Agilent.TMFramework.Connectivity;
+using System;
+using System.Threading;
+using System.Runtime.InteropServices;
+
+namespace Agilent.TMFramework.Connectivity
+{
+	internal partial class ClientConnection : System.IDisposable
+	{
+		private System.Threading.ManualResetEvent m_quitEvent;
+		private System.Threading.ManualResetEvent m_listening;
+		private System.Threading.Thread		m_thread;
+		private CommunicationControl.IncomingMessageDelegate	m_serverListener;
+
+
+		/// <summary>
+		/// Starts the receiver thread and blocks until it signals that it is listening, so the
+		/// caller can send as soon as the constructor returns. If the thread never sets
+		/// m_listening, this constructor never returns.
+		/// </summary>
+		public ClientConnection(CommunicationControl.IncomingMessageDelegate clientListener)
+		{
+			m_quitEvent = null;
+			m_listening = null;
+			m_thread = null;
+
+			m_serverListener = clientListener;
+
+			// These events are Tells from foreground client communication class to
+			// Background message receiver thread.  Uses "Event" due to multitasking issues.
+			// Needed events can't know each other's existence before starting the thread,
+			// so they're allocated here.
+
+			// Ask the background thread to transmit it's final state
+			m_quitEvent = new ManualResetEvent(false);
+
+			// Wait for the server listen message so sending can begin.
+			m_listening = new ManualResetEvent(false);
+
+			m_thread = new Thread(MessageReceiver);
+			m_thread.Start();
+
+			// Make sure background thread is successfully listening before sending any messages
+			m_listening.WaitOne();
+			// The listening event is only needed for this one handshake, so it is closed here and
+			// is null for the rest of the object's life.
+			m_listening.Close();
+			m_listening = null;
+		}
+
+		/// <summary>
+		/// Only the managed path does any work. A second call finds m_serverListener null and does
+		/// nothing.
+		/// </summary>
+		private void Dispose(
+			[MarshalAs(UnmanagedType.U1)] bool Disposing
+		)
+		{
+			if (Disposing)
+			{
+				if (m_serverListener != null)
+				{
+					if(null != m_thread && m_thread.IsAlive)
+					{
+						// Shut down the client receiver.
+						// After the otherwise possible blocking operation is satisfied
+						// this will kill the background thread that's trying to receive messages.
+						m_quitEvent.Set();
+						// Join must finish before the quit event is closed, because the receiver
+						// thread may still be waiting on it.
+						m_thread.Join();
+						m_quitEvent.Close();
+						m_quitEvent = null;
+						m_thread = null;
+					}
+					m_serverListener = null;
+					System.GC.SuppressFinalize(this);
+				}
+			}
+			return ;
+		}
+
+		public virtual void Dispose()
+		{
+			Dispose(true);
+		}
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool CheckInvariantCondition()
+		{
+			return true;
+		}
+	}
+}

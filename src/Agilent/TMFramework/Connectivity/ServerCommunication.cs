@@ -1,0 +1,140 @@
+using Agilent.TMFramework.Connectivity;
+using System;
+using System.Collections;
+using System.Threading;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Agilent.TMFramework.Connectivity
+{
+	internal class ServerCommunication : System.IDisposable
+	{
+		private ManualResetEvent	m_quitEvent;
+		private Thread				m_thread;
+		private bool				m_communicationBroken;
+		private string				m_preClientMessage;
+		private CommunicationControl.IncomingMessageDelegate	m_clientMessages;
+		private ArrayList			m_clientConnections;
+		private ManualResetEvent	m_threadStarted;
+		private object				m_lockObj;
+
+		public ServerCommunication()
+		{
+			m_quitEvent = null;
+			m_thread = null;
+			m_communicationBroken = false;
+			m_preClientMessage = null;
+			m_clientMessages = null;
+			m_clientConnections = null;
+			m_threadStarted = null;
+			m_lockObj = new object();
+		}
+
+		/// <summary>
+		/// With no clients connected, only one message is held back. A second one before any client
+		/// connects would overwrite it and trip the assert in debug builds.
+		/// </summary>
+		public void SendMessageA(string message)
+		{
+			lock(m_lockObj)
+			{
+				if (m_clientConnections.Count == 0)
+				{
+					Debug.Assert(m_preClientMessage == null);
+					m_preClientMessage = message;
+				}
+				else
+				{
+					int i;
+					m_preClientMessage = null;
+					// Failed connections are first collected and then removed in a second pass,
+					// because removing inside the first loop would shift indexes and skip entries.
+					ServerConnection[] removedConnections = new ServerConnection[m_clientConnections.Count];
+					ServerConnection con = null;
+					// tolerate connections breaking.
+					for (i = 0; i < m_clientConnections.Count; ++i)
+					{
+						con = (ServerConnection)m_clientConnections[i];
+						if (!con.SendMessageA(message))
+							removedConnections[i] = con;
+						else
+							removedConnections[i] = null;
+					}
+					for (i = 0; i < removedConnections.Length; ++i)
+					{
+						if (removedConnections[i] != null)
+							m_clientConnections.Remove(removedConnections[i]);
+					}
+				}
+			}
+		}
+
+		public bool CommunicationBroken
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return m_communicationBroken;
+			}
+		}
+
+		/// <summary>
+		/// m_quitEvent works as the done flag here: once it is null, the quit and join steps are
+		/// skipped on any later call.
+		/// </summary>
+		private void Dispose(
+			[MarshalAs(UnmanagedType.U1)] bool Disposing
+			)
+		{
+			if (!(null == m_quitEvent))
+			{
+				if (Disposing)
+				{
+					// Setting the event tells the worker thread to stop, and Join waits for it so
+					// the event is not closed while it is still in use.
+					m_quitEvent.Set();
+					m_thread.Join();
+					ThreadState i = m_thread.ThreadState;
+				}
+				m_quitEvent.Close();
+				m_quitEvent = null;
+			}
+			m_thread = null;
+			if (Disposing)
+			{
+				GC.SuppressFinalize(this);
+			}
+
+        
+		}
+
+		public virtual void Dispose()
+		{
+			Dispose(true);
+		}
+
+		/// <summary>
+		/// Blocks on each connection in turn, so it takes as long as the slowest close. With an
+		/// empty list it returns at once.
+		/// </summary>
+		private void WaitForConnectionsClosed()
+		{
+			int i = 0;
+			if (0 < m_clientConnections.Count)
+			{
+				do
+				{
+					((ServerConnection)m_clientConnections[i]).WaitUntilClosed();
+					i++;
+				}
+				while(i < m_clientConnections.Count);
+			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool CheckInvariantCondition()
+		{
+			return true;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.Remoting;
+
+[RequiredAttribute(typeof(__boxed_System_UInt32))]
+class __boxed_System_UInt32
+{
+    /// <summary>
+    /// The boxed value is kept in a public field.
+    /// </summary>
+    public uint m_value;
+}
