@@ -144,6 +144,21 @@ internal unsafe class Module
         return 1;
     }
 
+    /// <summary>
+    /// There is no native C runtime to start in this assembly: DllMain stands for it.
+    /// </summary>
+    public static void __crt_dll_initialize()
+    {
+        if (DllMain(null, 1 /* DLL_PROCESS_ATTACH */, null) == 0)
+            throw new Exception("DllMain failed on DLL_PROCESS_ATTACH");
+    }
+
+    public static void __crt_dll_terminate()
+    {
+        if (DllMain(null, 0 /* DLL_PROCESS_DETACH */, null) == 0)
+            throw new Exception("DllMain failed on DLL_PROCESS_DETACH");
+    }
+
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt.dll", CharSet = CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.Cdecl, SetLastError = false)]
     public static extern int _DllMainCRTStartup(void* p0, uint p1, void* p2);
@@ -250,6 +265,10 @@ internal unsafe class Module
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32", SetLastError=true)]
     public static extern int DisconnectNamedPipe(void* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32", SetLastError=true)]
+    public static extern int CancelIo(void* p0);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32", SetLastError=true)]

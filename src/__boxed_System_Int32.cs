@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting;
 
-[RequiredAttribute(typeof(__boxed_System_Int32))]
 class __boxed_System_Int32
 {
     /// <summary>

@@ -13,6 +13,12 @@ namespace Agilent.TMFramework.Connectivity
 
 		public const int IbaEOSchar = 15;
 
+		// Entry points of the 488 library held in m_library.
+		private delegate* unmanaged[Stdcall]<int, int, int*, int> ibask;
+		private delegate* unmanaged[Stdcall]<int> ThreadIbsta;
+		private delegate* unmanaged[Stdcall]<sbyte*, int> ibfindA;
+		private delegate* unmanaged[Stdcall]<int, int, int> ibonl;
+
 		/// <summary>
 		/// Every entry point starts null, and stays null until the library is loaded and they are
 		/// filled in.
