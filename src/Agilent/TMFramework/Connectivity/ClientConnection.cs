@@ -49,6 +49,34 @@ namespace Agilent.TMFramework.Connectivity
 		}
 
 		/// <summary>
+		/// Opens the server's pipe, sets m_listening, and hands each message from the server to
+		/// m_serverListener until quit or until the server goes away. With no server to open it
+		/// only sets m_listening.
+		/// </summary>
+		private unsafe void MessageReceiver()
+		{
+			sbyte* name;
+			void* hPipe = (void*)-1 /* INVALID_HANDLE_VALUE */;
+			Module.MarshalString(CommunicationControl.PIPENAME, &name);
+			if (Module.WaitNamedPipeA(name, 0 /* NMPWAIT_USE_DEFAULT_WAIT */) != 0)
+				hPipe = Module.CreateFileA(name, 0xC0000000 /* GENERIC_READ | GENERIC_WRITE */, 0, null,
+					3 /* OPEN_EXISTING */, 0x40000000 /* FILE_FLAG_OVERLAPPED */, null);
+			Marshal.FreeHGlobal((IntPtr)name);
+			if (hPipe != (void*)-1)
+			{
+				uint mode = 2 /* PIPE_READMODE_MESSAGE */;
+				Module.SetNamedPipeHandleState(hPipe, &mode, null, null);
+			}
+			m_listening.Set();
+			if (hPipe == (void*)-1)
+				return;
+			string message;
+			while ((message = CommunicationControl.ReadMessage(hPipe, m_quitEvent)) != null)
+				m_serverListener(message);
+			Module.CloseHandle(hPipe);
+		}
+
+		/// <summary>
 		/// Only the managed path does any work. A second call finds m_serverListener null and does
 		/// nothing.
 		/// </summary>

@@ -12,6 +12,7 @@ namespace Agilent.TMFramework.Connectivity
 	public class CommunicationControl : System.IDisposable
 	{
 		internal const int BUFSIZE = 1000;
+		internal const string PIPENAME = @"\\.\pipe\CommunicationControl";
 
 		private ServerCommunication m_server;
 		private ClientConnection m_client;
@@ -89,6 +90,53 @@ namespace Agilent.TMFramework.Connectivity
 		private void MessageStub(string message)
 		{
 			// do nothing - in C#, can't handle a non-instance delegate for callback
+		}
+
+		/// <summary>
+		/// Reads one whole message from the pipe, in pieces of BUFSIZE. Returns null when quitEvent
+		/// is set or the read fails.
+		/// </summary>
+		internal static unsafe string ReadMessage(void* hPipe, ManualResetEvent quitEvent)
+		{
+			byte* buffer = stackalloc byte[BUFSIZE];
+			string message = "";
+			int error;
+			do
+			{
+				uint read = 0;
+				using (ManualResetEvent readEvent = new ManualResetEvent(false))
+				{
+					_OVERLAPPED ov = new _OVERLAPPED();
+					ov.hEvent = readEvent.SafeWaitHandle.DangerousGetHandle().ToPointer();
+					error = WaitForIo(Module.ReadFile(hPipe, buffer, BUFSIZE, &read, &ov), hPipe, &ov, quitEvent, &read);
+				}
+				if (error != 0 && error != 234 /* ERROR_MORE_DATA */)
+					return null;
+				message += Marshal.PtrToStringAnsi((IntPtr)buffer, (int)read);
+			}
+			while (error != 0);
+			return message;
+		}
+
+		/// <summary>
+		/// Ends an overlapped operation on hPipe that returned result: waits until it completes or
+		/// quitEvent is set, which cancels it. Returns 0 when it succeeded, else the Win32 error.
+		/// </summary>
+		internal static unsafe int WaitForIo(int result, void* hPipe, _OVERLAPPED* ov, ManualResetEvent quitEvent, uint* transferred)
+		{
+			int error = result == 0 ? Marshal.GetLastWin32Error() : 0;
+			// A read that ends before its message does completes with ERROR_MORE_DATA.
+			if (error != 0 && error != 997 /* ERROR_IO_PENDING */ && error != 234 /* ERROR_MORE_DATA */)
+				return error;
+			void** handles = stackalloc void*[2];
+			handles[0] = quitEvent.SafeWaitHandle.DangerousGetHandle().ToPointer();
+			handles[1] = ov->hEvent;
+			if (Module.WaitForMultipleObjects(2, handles, 0, 0xFFFFFFFF /* INFINITE */) == 0)
+				Module.CancelIo(hPipe);
+			// Waits for the cancelled operation too, since ov lies on the caller's stack.
+			if (Module.GetOverlappedResult(hPipe, ov, transferred, 1) == 0)
+				return Marshal.GetLastWin32Error();
+			return 0;
 		}
 	}
 }

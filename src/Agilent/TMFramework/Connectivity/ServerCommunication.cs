@@ -31,6 +31,75 @@ namespace Agilent.TMFramework.Connectivity
 		}
 
 		/// <summary>
+		/// Starts the thread that listens for clients and returns once the pipe is open.
+		/// </summary>
+		public void Initialize(CommunicationControl.IncomingMessageDelegate receiver)
+		{
+			m_clientMessages = receiver;
+			m_clientConnections = new ArrayList();
+			m_quitEvent = new ManualResetEvent(false);
+			m_threadStarted = new ManualResetEvent(false);
+			m_thread = new Thread(ListenForClients);
+			m_thread.Start();
+			m_threadStarted.WaitOne();
+		}
+
+		/// <summary>
+		/// Opens one pipe instance after another and hands each connected one to a ServerConnection,
+		/// until quit or until a pipe can't be created or connected.
+		/// </summary>
+		private unsafe void ListenForClients()
+		{
+			sbyte* name;
+			Module.MarshalString(CommunicationControl.PIPENAME, &name);
+			for (;;)
+			{
+				void* hPipe = Module.CreateNamedPipeA(name,
+					0x40000003 /* PIPE_ACCESS_DUPLEX | FILE_FLAG_OVERLAPPED */,
+					6 /* PIPE_TYPE_MESSAGE | PIPE_READMODE_MESSAGE | PIPE_WAIT */,
+					255 /* PIPE_UNLIMITED_INSTANCES */,
+					CommunicationControl.BUFSIZE, CommunicationControl.BUFSIZE,
+					5000 /* ms a client's WaitNamedPipe waits for a free instance */, null);
+				if (hPipe == (void*)-1 /* INVALID_HANDLE_VALUE */)
+					break;
+				m_threadStarted.Set();
+				int error;
+				using (ManualResetEvent connected = new ManualResetEvent(false))
+				{
+					_OVERLAPPED ov = new _OVERLAPPED();
+					ov.hEvent = connected.SafeWaitHandle.DangerousGetHandle().ToPointer();
+					uint count = 0;
+					error = CommunicationControl.WaitForIo(Module.ConnectNamedPipe(hPipe, &ov), hPipe, &ov, m_quitEvent, &count);
+				}
+				if (m_quitEvent.WaitOne(0) || (error != 0 && error != 535 /* ERROR_PIPE_CONNECTED */))
+				{
+					Module.CloseHandle(hPipe);
+					break;
+				}
+				ServerConnection connection = new ServerConnection(hPipe, m_quitEvent, m_clientMessages);
+				connection.Start();
+				connection.WaitUntilStarted();
+				lock (m_lockObj)
+				{
+					m_clientConnections.Add(connection);
+					if (m_preClientMessage != null)
+					{
+						connection.SendMessageA(m_preClientMessage);
+						m_preClientMessage = null;
+					}
+				}
+			}
+			Marshal.FreeHGlobal((IntPtr)name);
+			if (m_quitEvent.WaitOne(0))
+				WaitForConnectionsClosed();
+			else
+			{
+				m_communicationBroken = true;
+				m_threadStarted.Set();
+			}
+		}
+
+		/// <summary>
 		/// With no clients connected, only one message is held back. A second one before any client
 		/// connects would overwrite it and trip the assert in debug builds.
 		/// </summary>
@@ -94,7 +163,7 @@ namespace Agilent.TMFramework.Connectivity
 					// the event is not closed while it is still in use.
 					m_quitEvent.Set();
 					m_thread.Join();
-					ThreadState i = m_thread.ThreadState;
+					System.Threading.ThreadState i = m_thread.ThreadState;
 				}
 				m_quitEvent.Close();
 				m_quitEvent = null;

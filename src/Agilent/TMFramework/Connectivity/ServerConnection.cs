@@ -54,6 +54,53 @@ namespace Agilent.TMFramework.Connectivity
             // this returns only once the worker signals it.
             m_startedEvent.WaitOne();
         }   
+        /// <summary>
+        /// Start the thread that listens to the client
+        /// </summary>
+        public void Start()
+        {
+            m_thread = new Thread(ReceiveMessages);
+            m_thread.Start();
+        }
+        /// <summary>
+        /// Write one message to the client; false when the connection is broken
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool SendMessageA(string message)
+        {
+            if (m_brokenConnection)
+                return false;
+            m_writeEvent.WaitOne();
+            sbyte* data;
+            int error;
+            Module.MarshalString(message, &data);
+            using (ManualResetEvent written = new ManualResetEvent(false))
+            {
+                _OVERLAPPED ov = new _OVERLAPPED();
+                ov.hEvent = written.SafeWaitHandle.DangerousGetHandle().ToPointer();
+                uint count = 0;
+                error = CommunicationControl.WaitForIo(Module.WriteFile(m_hPipe, data, (uint)Module.lstrlenA(data), &count, &ov), m_hPipe, &ov, m_quitEvent, &count);
+            }
+            Marshal.FreeHGlobal((IntPtr)data);
+            if (error != 0)
+                m_brokenConnection = true;
+            return !m_brokenConnection;
+        }
+        /// <summary>
+        /// Hand each message from the client to the listener until quit or until the client goes away
+        /// </summary>
+        private unsafe void ReceiveMessages()
+        {
+            m_writeEvent.Set();
+            m_startedEvent.Set();
+            string message;
+            while ((message = CommunicationControl.ReadMessage(m_hPipe, m_quitEvent)) != null)
+                m_clientListener(message);
+            if (!m_quitEvent.WaitOne(0))
+                m_brokenConnection = true;
+            Module.DisconnectNamedPipe(m_hPipe);
+            Module.CloseHandle(m_hPipe);
+        }
         //Pipe handle to listen/write to client
         private unsafe void* m_hPipe;
         //Event signaling quit
