@@ -62,12 +62,14 @@ public class CommunicationControlTests
     {
         using CommunicationControl server = NewServer();
         using Inbox first = Connect(server), second = Connect(server);
+        // The second message is longer than a read's buffer, so it arrives in pieces.
+        string longer = new string('x', 2500);
         server.WriteToClients("one");
-        server.WriteToClients("two");
+        server.WriteToClients(longer);
         foreach (Inbox inbox in new[] { first, second })
         {
             Assert.Equal("one", inbox.Next());
-            Assert.Equal("two", inbox.Next());
+            Assert.Equal(longer, inbox.Next());
         }
     }
 
