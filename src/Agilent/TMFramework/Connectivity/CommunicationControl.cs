@@ -51,7 +51,7 @@ namespace Agilent.TMFramework.Connectivity
 		{
 			lock (m_lockObj)
 			{
-				m_server.SendMessageA(message);
+				m_server.SendMessage(message);
 			}
 		}
 

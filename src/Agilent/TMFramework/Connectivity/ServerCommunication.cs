@@ -84,7 +84,7 @@ namespace Agilent.TMFramework.Connectivity
 					m_clientConnections.Add(connection);
 					if (m_preClientMessage != null)
 					{
-						connection.SendMessageA(m_preClientMessage);
+						connection.SendMessage(m_preClientMessage);
 						m_preClientMessage = null;
 					}
 				}
@@ -103,7 +103,7 @@ namespace Agilent.TMFramework.Connectivity
 		/// With no clients connected, only one message is held back. A second one before any client
 		/// connects would overwrite it and trip the assert in debug builds.
 		/// </summary>
-		public void SendMessageA(string message)
+		public void SendMessage(string message)
 		{
 			lock(m_lockObj)
 			{
@@ -124,7 +124,7 @@ namespace Agilent.TMFramework.Connectivity
 					for (i = 0; i < m_clientConnections.Count; ++i)
 					{
 						con = (ServerConnection)m_clientConnections[i];
-						if (!con.SendMessageA(message))
+						if (!con.SendMessage(message))
 							removedConnections[i] = con;
 						else
 							removedConnections[i] = null;

@@ -66,7 +66,7 @@ namespace Agilent.TMFramework.Connectivity
         /// Write one message to the client; false when the connection is broken
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public unsafe bool SendMessageA(string message)
+        public unsafe bool SendMessage(string message)
         {
             if (m_brokenConnection)
                 return false;
