@@ -1,6 +1,6 @@
 using System;
 
-// The Win32 types that Module's imports and ZalnoRix use. The handle types and _ACL are opaque:
+// The Win32 types that Module's imports and Ieee488Library use. The handle types and _ACL are opaque:
 // only pointers to them are used.
 internal struct HINSTANCE__
 {

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace Agilent.TMFramework.Connectivity
 {
-	internal unsafe partial class ZalnoRix : System.IDisposable
+	internal unsafe partial class Ieee488Library : System.IDisposable
 	{
 		public const int EDVR = 0;
 		private HINSTANCE__* m_library;
@@ -23,7 +23,7 @@ namespace Agilent.TMFramework.Connectivity
 		/// Every entry point starts null, and stays null until the library is loaded and they are
 		/// filled in.
 		/// </summary>
-		public ZalnoRix()
+		public Ieee488Library()
 		{
 			m_disposeCounter = 0;
 			m_library = null;
