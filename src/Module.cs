@@ -172,7 +172,7 @@ internal unsafe class Module
     /// Stores the handle as a 32-bit int, so this only holds while IntPtr is 4 bytes; ToInt32
     /// throws on overflow in a 64-bit process. The handle is never freed here.
     /// </summary>
-    internal static RAII.ac* AllocEventHandle(RAII.ac* s, ref System.Threading.ManualResetEvent @object)
+    internal static RAII.EventHandle* AllocEventHandle(RAII.EventHandle* s, ref System.Threading.ManualResetEvent @object)
     {
         System.Runtime.InteropServices.GCHandle handle;
         System.Runtime.InteropServices.GCHandle tmp = System.Runtime.InteropServices.GCHandle.Alloc(@object);
@@ -187,7 +187,7 @@ internal unsafe class Module
     /// Must be given a slot filled by AllocEventHandle. A zero or freed value makes the cast to
     /// GCHandle fail.
     /// </summary>
-    internal static System.Threading.ManualResetEvent GetEventFromHandle(RAII.ac* s)
+    internal static System.Threading.ManualResetEvent GetEventFromHandle(RAII.EventHandle* s)
     {
         IntPtr h;
         h = new IntPtr();
@@ -201,7 +201,7 @@ internal unsafe class Module
     /// <summary>
     /// Closes the event but leaves its GCHandle allocated.
     /// </summary>
-    internal static void CloseEvent(RAII.ad* s, System.Threading.ManualResetEvent @object)
+    internal static void CloseEvent(RAII.EventCloser* s, System.Threading.ManualResetEvent @object)
     {
         @object.Close();
     }
@@ -278,7 +278,7 @@ internal unsafe class Module
     /// The slot must hold a live handle from AllocWaitEventHandle. Once FreeWaitEventHandle has
     /// zeroed it, this lookup is no longer valid.
     /// </summary>
-    internal static System.Threading.ManualResetEvent GetWaitEvent(ae* s)
+    internal static System.Threading.ManualResetEvent GetWaitEvent(WaitEventHandle* s)
     {
         IntPtr h;
         h = new IntPtr();
@@ -291,7 +291,7 @@ internal unsafe class Module
     /// <summary>
     /// Frees the handle and zeroes the slot so that the same value cannot be freed twice.
     /// </summary>
-    internal static void FreeWaitEventHandle(ae* s)
+    internal static void FreeWaitEventHandle(WaitEventHandle* s)
     {
         System.Runtime.InteropServices.GCHandle handle;
         IntPtr h;
@@ -308,7 +308,7 @@ internal unsafe class Module
     /// Every handle made here needs exactly one FreeWaitEventHandle call, or the event stays pinned
     /// as a GC root.
     /// </summary>
-    internal static ae* AllocWaitEventHandle(ae* s, System.Threading.ManualResetEvent t)
+    internal static WaitEventHandle* AllocWaitEventHandle(WaitEventHandle* s, System.Threading.ManualResetEvent t)
     {
         System.Runtime.InteropServices.GCHandle h;
         System.Runtime.InteropServices.GCHandle tmp = System.Runtime.InteropServices.GCHandle.Alloc(t);

@@ -45,19 +45,19 @@ internal unsafe struct _EXPLICIT_ACCESS_A
 /// <summary>
 /// Slot for a GCHandle stored as an int by Module's Alloc.../Get.../Free...Handle helpers.
 /// </summary>
-internal struct ae
+internal struct WaitEventHandle
 {
     public int handle;
 }
 
 namespace RAII
 {
-    internal struct ac
+    internal struct EventHandle
     {
         public int handle;
     }
 
-    internal struct ad
+    internal struct EventCloser
     {
         public int handle;
     }
