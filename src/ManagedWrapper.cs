@@ -20,10 +20,9 @@ public class ManagedWrapper
             {
                 // The ANSI copy lives in unmanaged memory and must be freed after output, or it
                 // leaks on every failure.
-                IntPtr tmp = Marshal.StringToHGlobalAnsi(e.ToString());
-                sbyte* outData = (sbyte*)tmp.ToPointer();
+                sbyte* outData = (sbyte*)Marshal.StringToHGlobalAnsi(e.ToString());
                 Module.OutputDebugStringA(outData);
-                Marshal.FreeHGlobal((IntPtr)((void*)outData));
+                Marshal.FreeHGlobal((IntPtr)outData);
                 return 1;
             }
         }		
@@ -40,10 +39,9 @@ public class ManagedWrapper
             }
             catch(Exception e)
             {
-                IntPtr tmp = Marshal.StringToHGlobalAnsi(e.ToString());
-                sbyte* outData = (sbyte*)tmp.ToPointer();
+                sbyte* outData = (sbyte*)Marshal.StringToHGlobalAnsi(e.ToString());
                 Module.OutputDebugStringA(outData);
-                Marshal.FreeHGlobal((IntPtr)((void*)outData));
+                Marshal.FreeHGlobal((IntPtr)outData);
                 return 1;
             }
         }		

@@ -135,8 +135,7 @@ internal unsafe class Module
     /// </summary>
     public static void MarshalString(string s, sbyte** pOutString)
     {
-        IntPtr tmp = Marshal.StringToHGlobalAnsi(s);
-        *((sbyte**)pOutString) = (sbyte*)tmp.ToPointer();
+        *pOutString = (sbyte*)Marshal.StringToHGlobalAnsi(s);
     }
 
     public static int DllMain(HINSTANCE__* hModule, uint dwReason, void* lpvReserved)
@@ -174,11 +173,8 @@ internal unsafe class Module
     /// </summary>
     internal static RAII.EventHandle* AllocEventHandle(RAII.EventHandle* s, ref System.Threading.ManualResetEvent @object)
     {
-        System.Runtime.InteropServices.GCHandle handle;
-        System.Runtime.InteropServices.GCHandle tmp = System.Runtime.InteropServices.GCHandle.Alloc(@object);
-        handle = tmp;
-        System.IntPtr tmp0 = (System.IntPtr)handle;
-        *(int*)s = tmp0.ToInt32();
+        System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(@object);
+        s->handle = ((System.IntPtr)handle).ToInt32();
         return s;
     }
 
@@ -189,12 +185,8 @@ internal unsafe class Module
     /// </summary>
     internal static System.Threading.ManualResetEvent GetEventFromHandle(RAII.EventHandle* s)
     {
-        IntPtr h;
-        h = new IntPtr();
-        IntPtr tmp = new IntPtr(*(int*)s);
-        h = tmp;
-        System.Runtime.InteropServices.GCHandle tmp0 = (System.Runtime.InteropServices.GCHandle)h;
-        return (System.Threading.ManualResetEvent)tmp0.Target;
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(s->handle);
+        return (System.Threading.ManualResetEvent)handle.Target;
     }
 
 
@@ -280,12 +272,8 @@ internal unsafe class Module
     /// </summary>
     internal static System.Threading.ManualResetEvent GetWaitEvent(WaitEventHandle* s)
     {
-        IntPtr h;
-        h = new IntPtr();
-        IntPtr tmp = new IntPtr(*(int*)s);
-        h = tmp;
-        System.Runtime.InteropServices.GCHandle tmp0 = (System.Runtime.InteropServices.GCHandle)h;
-        return (System.Threading.ManualResetEvent)tmp0.Target;
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(s->handle);
+        return (System.Threading.ManualResetEvent)handle.Target;
     }
 
     /// <summary>
@@ -293,15 +281,9 @@ internal unsafe class Module
     /// </summary>
     internal static void FreeWaitEventHandle(WaitEventHandle* s)
     {
-        System.Runtime.InteropServices.GCHandle handle;
-        IntPtr h;
-        h = new IntPtr();
-        IntPtr tmp = new IntPtr(*(int*)s);
-        h = tmp;
-        System.Runtime.InteropServices.GCHandle tmp0 = (System.Runtime.InteropServices.GCHandle)h;
-        handle = tmp0;
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(s->handle);
         handle.Free();
-        *(int*)s = 0;
+        s->handle = 0;
     }
 
     /// <summary>
@@ -310,11 +292,8 @@ internal unsafe class Module
     /// </summary>
     internal static WaitEventHandle* AllocWaitEventHandle(WaitEventHandle* s, System.Threading.ManualResetEvent t)
     {
-        System.Runtime.InteropServices.GCHandle h;
-        System.Runtime.InteropServices.GCHandle tmp = System.Runtime.InteropServices.GCHandle.Alloc(t);
-        h = tmp;
-        System.IntPtr tmp0 = (System.IntPtr)h;
-        *(int*)s = tmp0.ToInt32();
+        System.Runtime.InteropServices.GCHandle h = System.Runtime.InteropServices.GCHandle.Alloc(t);
+        s->handle = ((System.IntPtr)h).ToInt32();
         return s;
     }
 }
