@@ -163,7 +163,6 @@ namespace Agilent.TMFramework.Connectivity
 					// the event is not closed while it is still in use.
 					m_quitEvent.Set();
 					m_thread.Join();
-					System.Threading.ThreadState i = m_thread.ThreadState;
 				}
 				m_quitEvent.Close();
 				m_quitEvent = null;

@@ -46,7 +46,6 @@ namespace Agilent.TMFramework.Connectivity
             // Join throws if the worker thread was never assigned, so only call this after the
             // thread has been created and started; it blocks with no timeout.
             m_thread.Join();
-            System.Threading.ThreadState state = m_thread.ThreadState;
         }
         public void WaitUntilStarted()
         {
