@@ -80,9 +80,7 @@ namespace Agilent.TMFramework.Connectivity
 		/// Only the managed path does any work. A second call finds m_serverListener null and does
 		/// nothing.
 		/// </summary>
-		private void Dispose(
-			[MarshalAs(UnmanagedType.U1)] bool Disposing
-		)
+		private void Dispose(bool Disposing)
 		{
 			if (Disposing)
 			{
@@ -105,14 +103,12 @@ namespace Agilent.TMFramework.Connectivity
 					System.GC.SuppressFinalize(this);
 				}
 			}
-			return ;
 		}
 
 		public virtual void Dispose()
 		{
 			Dispose(true);
 		}
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool CheckInvariantCondition()
 		{
 			return true;

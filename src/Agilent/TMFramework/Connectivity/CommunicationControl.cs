@@ -55,9 +55,7 @@ namespace Agilent.TMFramework.Connectivity
 			}
 		}
 
-		private void Dispose(
-			[MarshalAs(UnmanagedType.U1)] bool Disposing
-		)
+		private void Dispose(bool Disposing)
 		{
 			// The counter lets only the first Dispose call do the teardown, even when calls race
 			// on several threads. Later calls only bump the counter.
@@ -79,7 +77,6 @@ namespace Agilent.TMFramework.Connectivity
 			m_server = null;
 			m_client = null;
 			}
-			return ;
 		}
 
 		public virtual void Dispose()

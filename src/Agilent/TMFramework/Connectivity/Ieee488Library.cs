@@ -33,9 +33,7 @@ namespace Agilent.TMFramework.Connectivity
 			ibonl = null;
 		}
 
-		public void Dispose(
-			[MarshalAs(UnmanagedType.U1)] bool disposing
-			)
+		public void Dispose(bool disposing)
 		{
 			// The first call frees the library once. After that, all entry points are null so
 			// nothing can call into the unloaded module.

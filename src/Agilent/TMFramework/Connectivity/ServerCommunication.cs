@@ -140,7 +140,6 @@ namespace Agilent.TMFramework.Connectivity
 
 		public bool CommunicationBroken
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return m_communicationBroken;
@@ -151,9 +150,7 @@ namespace Agilent.TMFramework.Connectivity
 		/// m_quitEvent works as the done flag here: once it is null, the quit and join steps are
 		/// skipped on any later call.
 		/// </summary>
-		private void Dispose(
-			[MarshalAs(UnmanagedType.U1)] bool Disposing
-			)
+		private void Dispose(bool Disposing)
 		{
 			if (!(null == m_quitEvent))
 			{
@@ -199,7 +196,6 @@ namespace Agilent.TMFramework.Connectivity
 			}
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool CheckInvariantCondition()
 		{
 			return true;

@@ -28,11 +28,10 @@ namespace Agilent.TMFramework.Connectivity
         /// <summary>
         /// Is the connection to client connection broken?;
         /// </summary>
-        public bool ConnectionBroken { [return: MarshalAs(UnmanagedType.U1)] get { return m_brokenConnection; } }
+        public bool ConnectionBroken { get { return m_brokenConnection; } }
         /// <summary>
         /// Check that the object is in a valid state
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool CheckInvariantCondition()
         {
             // Always reports a valid state; no condition is tested.
@@ -64,7 +63,6 @@ namespace Agilent.TMFramework.Connectivity
         /// <summary>
         /// Write one message to the client; false when the connection is broken
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool SendMessage(string message)
         {
             if (m_brokenConnection)
